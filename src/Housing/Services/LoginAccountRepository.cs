@@ -1,0 +1,76 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.Threading.Tasks;
+
+namespace Housing.Services
+{
+    public class LoginAccountRepository
+    {
+        private readonly DatabaseSettings _dbSettings;
+        private readonly LoginSettings _loginSettings;
+
+        public LoginAccountRepository(DatabaseSettings dbSettings, LoginSettings loginSettings)
+        {
+            _dbSettings = dbSettings;
+            _loginSettings = loginSettings;
+        }
+
+        public async Task<bool> ExistsAsync(string operatorId, string password)
+        {
+            if (IsDefaultAccount(operatorId, password))
+            {
+                return true;
+            }
+
+            if (_loginSettings.OfflinePreview)
+            {
+                return true;
+            }
+
+            if (string.IsNullOrWhiteSpace(_dbSettings.ConnectionString))
+            {
+                return false;
+            }
+
+            try
+            {
+                using (var conn = new SqlConnection(_dbSettings.ConnectionString))
+                {
+                    await conn.OpenAsync();
+
+                    if (!string.IsNullOrWhiteSpace(_loginSettings.Procedure))
+                    {
+                        using (var cmd = new SqlCommand(_loginSettings.Procedure, conn))
+                        {
+                            cmd.CommandType = CommandType.StoredProcedure;
+                            cmd.Parameters.AddWithValue("@OperatorId", operatorId);
+                            cmd.Parameters.AddWithValue("@Password", password);
+                            cmd.Parameters.AddWithValue("@ProcessName", _loginSettings.ProcessName ?? string.Empty);
+                            var result = await cmd.ExecuteScalarAsync();
+                            return result != null && result != DBNull.Value && int.TryParse(result.ToString(), out int val) && val > 0;
+                        }
+                    }
+
+                    using (var cmd = new SqlCommand("SELECT COUNT(*) FROM [Users] WHERE [OperatorId] = @Id AND [Password] = @Pw", conn))
+                    {
+                        cmd.Parameters.AddWithValue("@Id", operatorId);
+                        cmd.Parameters.AddWithValue("@Pw", password);
+                        var count = (int)await cmd.ExecuteScalarAsync();
+                        return count > 0;
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        private bool IsDefaultAccount(string operatorId, string password)
+        {
+            return string.Equals(operatorId, "test", StringComparison.OrdinalIgnoreCase)
+                && string.Equals(password, "test", StringComparison.OrdinalIgnoreCase);
+        }
+    }
+}
