@@ -16,7 +16,7 @@ namespace leak_test_project.Utils
         /// Example matches: "AD +0.1000 kPa", "SL 100.0 kPa", "MV -0.1000 kPa"
         /// </summary>
         private static readonly Regex BodyValueRegex = new Regex(
-            @"(?<id>[A-Z]{2})\s+(?<value>-?\d+\.?\d*)\s+(?<unit>\w+)",
+            @"(?<id>[A-Z]{2})\s+(?<value>[-+]?\d+\.?\d*)\s+(?<unit>\w+)",
             RegexOptions.Compiled);
 
         /// <summary>
