@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Housing.Login;
+using leak_test_project.ViewModels;
 
 namespace leak_test_project
 {
@@ -40,6 +41,16 @@ namespace leak_test_project
                 {
                     App.LoginResult = loginWindow.Result;
                     DisplayLoginInfo();
+
+                    // 최초 로그인 시 MainViewModel 생성, 재로그인 시 새 로그인 정보로 시험 공정 재구성
+                    if (this.DataContext is MainViewModel mainViewModel)
+                    {
+                        mainViewModel.HomeVM.ApplyConfig();
+                    }
+                    else
+                    {
+                        this.DataContext = new MainViewModel();
+                    }
                 }
                 else
                 {
