@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace leak_test_project.Views
+{
+    public partial class HomeView : UserControl
+    {
+        public HomeView()
+        {
+            InitializeComponent();
+        }
+    }
+}
