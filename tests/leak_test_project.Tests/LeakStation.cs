@@ -105,20 +105,25 @@ namespace leak_test_project.Tests
             return ((lines >> bit) & 1) != 0;
         }
 
-        /// <summary>The fields of the row for this ID in today's CSV log, waited for up to ten seconds.</summary>
-        public static string[] WaitForCsvRow(string id)
+        public static string[] CsvRows(string id)
         {
             string path = Path.Combine(AppContext.BaseDirectory, "Logs", DateTime.Now.ToString("yyyy-MM-dd") + ".csv");
+            return File.Exists(path) ? File.ReadAllLines(path).Where(l => l.StartsWith(id + ",")).ToArray() : new string[0];
+        }
+
+        /// <summary>
+        /// The fields of the newest row for this ID in today's CSV log, once more than the given
+        /// number of such rows stand there; waited for up to ten seconds.
+        /// </summary>
+        public static string[] WaitForCsvRow(string id, int rowsBefore = 0)
+        {
             for (int i = 0; i < 100; i++)
             {
-                if (File.Exists(path))
-                {
-                    string? row = File.ReadAllLines(path).LastOrDefault(l => l.StartsWith(id + ","));
-                    if (row != null) return row.Split(',');
-                }
+                string[] rows = CsvRows(id);
+                if (rows.Length > rowsBefore) return rows[^1].Split(',');
                 Thread.Sleep(100);
             }
-            throw new TimeoutException("no CSV row for " + id);
+            throw new TimeoutException("no new CSV row for " + id);
         }
 
         public static async Task<T> Within<T>(Task<T> task, int seconds = 40)
