@@ -30,6 +30,7 @@ namespace leak_test_project.Tests
         private readonly int _master;
         private readonly int _slave;
         private readonly Func<string, string?> _answer;
+        private readonly Thread _reader;
         private volatile bool _disposed;
 
         public string PortName { get; }
@@ -42,7 +43,8 @@ namespace leak_test_project.Tests
             }
             PortName = Marshal.PtrToStringAnsi(ptsname(_master))!;
             _answer = answer ?? (line => null);
-            new Thread(ReadLoop) { IsBackground = true, Name = "FarEnd " + PortName }.Start();
+            _reader = new Thread(ReadLoop) { IsBackground = true, Name = "FarEnd " + PortName };
+            _reader.Start();
         }
 
         public void Send(string text)
@@ -60,7 +62,7 @@ namespace leak_test_project.Tests
                 nint count = read(_master, buffer, buffer.Length);
                 if (count <= 0)
                 {
-                    // The slave end is held open here, so a failed read means this end is closing.
+                    // The slave end is held open here until Dispose, so a failed read means closing.
                     break;
                 }
 
@@ -85,6 +87,9 @@ namespace leak_test_project.Tests
         {
             _disposed = true;
             close(_slave);
+            // The master is closed only once the reader has left it, so its number is not reused
+            // under a read.
+            _reader.Join(1000);
             close(_master);
         }
     }
