@@ -13,6 +13,7 @@ namespace leak_test_project.Tests
 
         public DioTests()
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(IniPath)!);
             File.Delete(IniPath);
         }
 
@@ -38,7 +39,6 @@ namespace leak_test_project.Tests
         [Fact]
         public void ExplicitPinsAreUsedAndIoBoardServiceReachesTheBoard()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(IniPath)!);
             File.WriteAllLines(IniPath, new[]
             {
                 "[BOARD_1]", "BoardType=PCI_7432", "BoardNumber=0",
