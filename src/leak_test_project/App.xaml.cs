@@ -26,8 +26,8 @@ namespace leak_test_project
                 // An existing file is never overwritten, so edited settings survive restarts.
                 if (!File.Exists(iniPath))
                 {
-                    // The database keys sit above any section header; Procedure, ProcessName and
-                    // OfflinePreview fall under [Login].
+                    // The database keys sit above any section header; Procedure, ProcessName, the
+                    // default account and OfflinePreview fall under [Login].
                     string defaultIni = @"; =====================================================================
 ; Elranex Leak Test System - 데이터베이스 및 로그인 설정 파일 (Database.ini)
 ; =====================================================================
@@ -48,6 +48,10 @@ Procedure=dbo.CheckOperator
 
 ; ProcessName: 로그인 검증 시 전달할 공정 이름입니다.
 ProcessName=EOL
+
+; DefaultOperatorId, DefaultPassword: DB 없이 로그인할 수 있는 기본 계정입니다. (공란일 경우 사용 안 함)
+DefaultOperatorId=test
+DefaultPassword=test
 
 ; OfflinePreview: 오프라인 모드 활성화 여부 (true = DB 연결 없이 로그인 통과, false = 실제 DB 인증)
 OfflinePreview=false

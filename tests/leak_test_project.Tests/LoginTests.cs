@@ -23,6 +23,10 @@ Procedure=dbo.CheckOperator
 ; ProcessName: 로그인 검증 시 전달할 공정 이름입니다.
 ProcessName=EOL
 
+; DefaultOperatorId, DefaultPassword: DB 없이 로그인할 수 있는 기본 계정입니다. (공란일 경우 사용 안 함)
+DefaultOperatorId=test
+DefaultPassword=test
+
 ; OfflinePreview: 오프라인 모드 활성화 여부 (true = DB 연결 없이 로그인 통과, false = 실제 DB 인증)
 OfflinePreview=false
 ";
@@ -54,12 +58,22 @@ OfflinePreview=false
         public async Task AccountsAreCheckedWithoutAServer()
         {
             var noServer = new DatabaseSettings();
-            var online = new LoginAccountRepository(noServer, new LoginSettings { OfflinePreview = false });
+            var online = new LoginAccountRepository(noServer, LoginSettings.Load(TempFile(AppIni)));
             var offline = new LoginAccountRepository(noServer, new LoginSettings { OfflinePreview = true });
 
             Assert.True(await online.ExistsAsync("TEST", "test"));
             Assert.True(await offline.ExistsAsync("anyone", "pw"));
             Assert.False(await online.ExistsAsync("anyone", "pw"));
+        }
+
+        [Fact]
+        public async Task NoAccountPassesWhenTheIniNamesNoDefaultAccountOrOfflineMode()
+        {
+            var settings = LoginSettings.Load(TempFile("[Login]\nProcedure=dbo.CheckOperator\n"));
+            var repository = new LoginAccountRepository(new DatabaseSettings(), settings);
+
+            Assert.False(await repository.ExistsAsync("test", "test"));
+            Assert.False(await repository.ExistsAsync("anyone", "pw"));
         }
 
         [Fact]

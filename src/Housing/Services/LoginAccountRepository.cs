@@ -69,8 +69,10 @@ namespace Housing.Services
 
         private bool IsDefaultAccount(string operatorId, string password)
         {
-            return string.Equals(operatorId, "test", StringComparison.OrdinalIgnoreCase)
-                && string.Equals(password, "test", StringComparison.OrdinalIgnoreCase);
+            // The account comes from DefaultOperatorId and DefaultPassword in Database.ini; none when blank.
+            return !string.IsNullOrEmpty(_loginSettings.DefaultOperatorId)
+                && string.Equals(operatorId, _loginSettings.DefaultOperatorId, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(password, _loginSettings.DefaultPassword, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

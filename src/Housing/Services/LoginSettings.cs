@@ -60,6 +60,22 @@ namespace Housing.Services
                                     settings.ProcessName = parts[1].Trim();
                                 }
                             }
+                            else if (transparentLine.StartsWith("DefaultOperatorId", StringComparison.OrdinalIgnoreCase))
+                            {
+                                var parts = transparentLine.Split(new[] { '=' }, 2);
+                                if (parts.Length == 2)
+                                {
+                                    settings.DefaultOperatorId = parts[1].Trim();
+                                }
+                            }
+                            else if (transparentLine.StartsWith("DefaultPassword", StringComparison.OrdinalIgnoreCase))
+                            {
+                                var parts = transparentLine.Split(new[] { '=' }, 2);
+                                if (parts.Length == 2)
+                                {
+                                    settings.DefaultPassword = parts[1].Trim();
+                                }
+                            }
                         }
 
                         _cachedSettings = settings;
@@ -78,8 +94,10 @@ namespace Housing.Services
             }
         }
 
-        public bool OfflinePreview { get; set; } = true;
+        public bool OfflinePreview { get; set; } = false;
         public string Procedure { get; set; } = string.Empty;
         public string ProcessName { get; set; } = string.Empty;
+        public string DefaultOperatorId { get; set; } = string.Empty;
+        public string DefaultPassword { get; set; } = string.Empty;
     }
 }
