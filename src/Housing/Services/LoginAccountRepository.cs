@@ -63,7 +63,8 @@ namespace Housing.Services
             }
             catch (Exception)
             {
-                return false;
+                // A database failure is not a wrong ID or password: the login window shows its cause.
+                throw;
             }
         }
 
