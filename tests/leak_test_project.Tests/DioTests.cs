@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using leak_test_project.Infrastructure;
 using leak_test_project.Services;
+using leak_test_project.Utils;
 using Xunit;
 
 namespace leak_test_project.Tests
@@ -58,6 +60,35 @@ namespace leak_test_project.Tests
             Assert.Equal(new[] { "I000:LEFT_START", "I001:RIGHT_START" }, io.Inputs.Select(i => i.Address + ":" + i.Name));
             Assert.Equal(new[] { "O000:LEFT_OK", "O001:PC_ON" }, io.Outputs.Select(o => o.Address + ":" + o.Name));
             Assert.True(io.Outputs[1].Value);
+
+            // Saved again, the points keep their pins.
+            var parser = new DioConfigParser();
+            parser.Load(IniPath);
+            parser.Save(IniPath);
+            parser.Load(IniPath);
+            Assert.Equal(new[] { 4, 9, 7, 12 }, parser.InputPoints.Concat(parser.OutputPoints).Select(p => p.BitIndex));
+        }
+
+        [Fact]
+        public void AnInputReadBeforeThePollDoesNotSwallowItsRisingEdge()
+        {
+            using var board = DioBoardFactory.CreateBoard();
+            var rose = new ManualResetEventSlim(false);
+            board.InputChanged += (s, e) =>
+            {
+                if (e.PointName == "LEFT_START" && e.NewValue) rose.Set();
+            };
+
+            DASK.InputLines = 1;
+            try
+            {
+                Assert.True(board.ReadInput("LEFT_START"));
+                Assert.True(rose.Wait(TimeSpan.FromSeconds(2)), "the START edge was not raised");
+            }
+            finally
+            {
+                DASK.InputLines = 0;
+            }
         }
     }
 }

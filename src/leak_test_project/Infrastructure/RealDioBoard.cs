@@ -116,8 +116,9 @@ namespace leak_test_project.Infrastructure
                 short ret = DASK.DI_ReadPort((ushort)_cardNumber, port, out val);
                 if (ret >= 0)
                 {
+                    // The cached Value is left to the polling loop, which raises InputChanged on
+                    // its rising edge.
                     bool bit = ((val >> p.BitIndex) & 1) != 0;
-                    p.Value = bit;
                     return bit;
                 }
             }
@@ -227,6 +228,8 @@ namespace leak_test_project.Infrastructure
                 if (_pollingCts != null)
                 {
                     _pollingCts.Cancel();
+                    // The loop ends before the card is released, so it never reads a released handle.
+                    _pollingTask?.Wait();
                     _pollingCts.Dispose();
                 }
 
