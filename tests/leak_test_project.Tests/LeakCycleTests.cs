@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
@@ -61,6 +62,44 @@ namespace leak_test_project.Tests
             Assert.False(station.Output("LEFT_OK"));
             string[] row = LeakStation.WaitForCsvRow(id);
             Assert.Equal(new[] { "1.5000", "NG" }, row[14..16]);
+        }
+
+        [Fact]
+        public void TriggeredRetestThatPassesLeavesOnlyOkOn()
+        {
+            using var station = new LeakStation(LeakStation.NewId(), LeakStation.NewId());
+            var lines = new ConcurrentQueue<string>(new[] { LeakStation.ResultLine("C01", "R", "+1.5000"), LeakStation.ResultLine("C01", "A", "+0.1000") });
+            var results = new BlockingCollection<TestResultEventArgs>();
+            station.Process.SensorReadComplete += (s, e) => station.Tester.Send(lines.TryDequeue(out string? line) ? line : "");
+            station.Process.TestCompleted += (s, e) => results.Add(e);
+
+            station.Press("LEFT_START");
+            Assert.True(results.TryTake(out var first, TimeSpan.FromSeconds(40)));
+            Assert.Equal("NG", first!.Judgment);
+            station.Process.TriggerTestStart(0);
+            Assert.True(results.TryTake(out var retest, TimeSpan.FromSeconds(40)));
+
+            Assert.Equal("OK", retest!.Judgment);
+            Assert.True(station.Output("LEFT_OK"));
+            Assert.False(station.Output("LEFT_NG"));
+        }
+
+        [Fact]
+        public async Task DisposeDuringTheIdReadEndsTheCycleOnItsDataError()
+        {
+            using var station = new LeakStation(LeakStation.NewId());
+            var process = new TestProcessService(station.Dio, station.LeftSensor, station.RightSensor, station.Sentinel, LeakStation.Login);
+            var error = new TaskCompletionSource<string>();
+            process.ProgressChanged += (s, e) =>
+            {
+                if (e.Message == "센서 정보 읽는 중") process.Dispose();
+            };
+            process.ErrorOccurred += (s, e) => error.TrySetResult(e.Message);
+            process.Start();
+
+            process.TriggerTestStart(0);
+
+            Assert.Equal("LEAK 센서 데이터 오류", await LeakStation.Within(error.Task));
         }
 
         [Fact]

@@ -104,8 +104,11 @@ namespace leak_test_project.Services
 
         public void TriggerTestStart(int testIndex)
         {
-            // Same effect as a START input, except the OK/NG outputs are not cleared first. Any
+            // Same effect as a START input, so the side's OK/NG outputs are cleared first. Any
             // index other than 0 is treated as the right side.
+            string side = testIndex == 0 ? "LEFT" : "RIGHT";
+            _dioBoard.WriteOutput($"{side}_OK", false);
+            _dioBoard.WriteOutput($"{side}_NG", false);
             if (testIndex == 0) { _leftTestStart = true; _leftStartEvent.Set(); }
             else { _rightTestStart = true; _rightStartEvent.Set(); }
         }
@@ -296,9 +299,8 @@ namespace leak_test_project.Services
                             try
                             {
                                 // Database.ini next to the executable is read on every save.
-                                // Errors in loading it or creating the service only reach the
-                                // console. A save that returns false inside the background task
-                                // raises ErrorOccurred.
+                                // Errors in loading it or creating the service, and a save that
+                                // returns false inside the background task, raise ErrorOccurred.
                                 var dbSettings = Housing.Services.DatabaseSettings.Load(System.IO.Path.Combine(System.AppContext.BaseDirectory, "Database.ini"));
                                 var dbService = new EolDatabaseService(dbSettings.ConnectionString);
                                 // Fire-and-forget, so the database write does not hold the lock or
@@ -310,7 +312,7 @@ namespace leak_test_project.Services
                                     }
                                 });
                             }
-                            catch (Exception dbEx) { Console.WriteLine($"[DB ID Read Fail Integration Error] {dbEx.Message}"); }
+                            catch (Exception dbEx) { Console.WriteLine($"[DB ID Read Fail Integration Error] {dbEx.Message}"); NotifyError(testIndex, "DB 저장 실패"); }
 
                             NotifyProgress(testIndex, "시험 완료", "LightBlue");
 
@@ -376,7 +378,7 @@ namespace leak_test_project.Services
                                     }
                                 });
                             }
-                            catch (Exception dbEx) { Console.WriteLine($"[DB Timeout Integration Error] {dbEx.Message}"); }
+                            catch (Exception dbEx) { Console.WriteLine($"[DB Timeout Integration Error] {dbEx.Message}"); NotifyError(testIndex, "DB 저장 실패"); }
 
                             continue;
                         }
@@ -453,7 +455,7 @@ namespace leak_test_project.Services
                                 }
                             });
                         }
-                        catch (Exception dbEx) { Console.WriteLine($"[DB Integration Error] {dbEx.Message}"); }
+                        catch (Exception dbEx) { Console.WriteLine($"[DB Integration Error] {dbEx.Message}"); NotifyError(testIndex, "DB 저장 실패"); }
                         
                         // Set DIO result output from the parsed result
                         if (programJudgment == "OK")
@@ -490,6 +492,11 @@ namespace leak_test_project.Services
                     }
                 }
             }
+
+            // The worker disposes its own side's wait handles as it leaves, so a test still running
+            // when Dispose is called never waits on a disposed handle.
+            startEvent.Dispose();
+            (isLeft ? _leftResultReady : _rightResultReady).Dispose();
         }
 
         /// <summary>
@@ -545,8 +552,9 @@ namespace leak_test_project.Services
         }
 
         /// <summary>
-        /// _running is cleared before the signals, so woken threads see it and exit. Handlers are
-        /// removed before the wait handles are disposed. The worker threads are not joined.
+        /// _running is cleared before the signals, so woken threads see it and exit. Each worker
+        /// disposes its side's wait handles when it leaves its loop. The worker threads are not
+        /// joined.
         /// </summary>
         public void Dispose()
         {
@@ -558,11 +566,6 @@ namespace leak_test_project.Services
             
             _dioBoard.InputChanged -= OnDioInputChanged;
             _sentinelService.OnFinalResultParsed -= OnSentinelFinalResult;
-
-            _leftResultReady?.Dispose();
-            _rightResultReady?.Dispose();
-            _leftStartEvent?.Dispose();
-            _rightStartEvent?.Dispose();
 
             Console.WriteLine("[TestProcess] Disposed.");
         }
