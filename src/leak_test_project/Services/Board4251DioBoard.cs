@@ -47,7 +47,8 @@ namespace leak_test_project.Services
                 
                 // Basic status check
                 var task = System.Threading.Tasks.Task.Run(async () => await _service.CheckStatusAsync());
-                if (!task.Wait(5000))
+                // The first try and three retries, each with its pause, may pass before the reply.
+                if (!task.Wait((_service.TimeoutMs + 300) * 4))
                 {
                     ErrorOccurred?.Invoke(this, "4251 Board: Initialization Timeout (CheckStatus).");
                     return false;

@@ -42,7 +42,7 @@ namespace leak_test_project.Services
                 int channel = _sensorIndex + 1;
                 ProgressMessage?.Invoke(this, "4251 보드 초기화 중...");
 
-                _service.SendCommandAsync("x00o\r\n");
+                await _service.SendCommandAsync("x00o\r\n");
                 await Task.Delay(350);
 
                 ProgressMessage?.Invoke(this, "4251 보드 데이터 읽는 중...");

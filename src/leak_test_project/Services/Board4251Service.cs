@@ -27,7 +27,8 @@ namespace leak_test_project.Services
 
         public string GetLastBuffer()
         {
-            string current = _receiveBuffer.ToString().Trim();
+            string current;
+            lock (_receiveBuffer) current = _receiveBuffer.ToString().Trim();
             if (!string.IsNullOrEmpty(current)) return current;
             return LastResponse;
         }
@@ -153,7 +154,7 @@ namespace leak_test_project.Services
                         }
                     }
 
-                    _receiveBuffer.Clear();
+                    lock (_receiveBuffer) _receiveBuffer.Clear();
                     LastResponse = "";
                     _responseTcs = new TaskCompletionSource<string>();
 
@@ -170,9 +171,10 @@ namespace leak_test_project.Services
                         catch (OperationCanceledException) 
                         {
                             retryCount++;
-                            var currentData = _receiveBuffer.ToString().Trim();
+                            string currentData;
+                            lock (_receiveBuffer) currentData = _receiveBuffer.ToString().Trim();
                             leak_test_project.Utils.FileLogger.Log("WARNING", $"[Board4251] Timeout waiting for response (Retry {retryCount}/{maxRetries}). Command: {command.Trim()}, ReceivedSoFar: {currentData}");
-                            _receiveBuffer.Clear();
+                            lock (_receiveBuffer) _receiveBuffer.Clear();
                             
                             if (retryCount <= maxRetries)
                             {
@@ -196,8 +198,9 @@ namespace leak_test_project.Services
 
         private void OnDataReceived(object sender, string data)
         {
-            _receiveBuffer.Append(data);
-            string currentBuffer = _receiveBuffer.ToString();
+            // The serial thread and the command path both use the buffer, so each use holds its lock.
+            string currentBuffer;
+            lock (_receiveBuffer) currentBuffer = _receiveBuffer.Append(data).ToString();
             
             bool isFinished = false;
             if (currentBuffer.IndexOf("<end>", StringComparison.OrdinalIgnoreCase) >= 0 ||
@@ -227,12 +230,14 @@ namespace leak_test_project.Services
 
             if (isFinished)
             {
-                if (_responseTcs != null && !_responseTcs.Task.IsCompleted)
+                // Read once: the command path nulls the field when it gives up.
+                var responseTcs = _responseTcs;
+                if (responseTcs != null && !responseTcs.Task.IsCompleted)
                 {
                     LastResponse = currentBuffer.Trim();
-                    _responseTcs.TrySetResult(currentBuffer);
+                    responseTcs.TrySetResult(currentBuffer);
                 }
-                _receiveBuffer.Clear();
+                lock (_receiveBuffer) _receiveBuffer.Clear();
             }
         }
 
