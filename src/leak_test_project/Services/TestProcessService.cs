@@ -104,13 +104,9 @@ namespace leak_test_project.Services
 
         public void TriggerTestStart(int testIndex)
         {
-            // Same effect as a START input, so the side's OK/NG outputs are cleared first. Any
-            // index other than 0 is treated as the right side.
-            string side = testIndex == 0 ? "LEFT" : "RIGHT";
-            _dioBoard.WriteOutput($"{side}_OK", false);
-            _dioBoard.WriteOutput($"{side}_NG", false);
-            if (testIndex == 0) { _leftTestStart = true; _leftStartEvent.Set(); }
-            else { _rightTestStart = true; _rightStartEvent.Set(); }
+            // Runs the START input's own handler, so the side's OK/NG outputs are cleared first.
+            // Any index other than 0 is treated as the right side.
+            OnDioInputChanged(this, new DioEventArgs(testIndex == 0 ? "LEFT_START" : "RIGHT_START", true));
         }
         
         /// <summary>
