@@ -47,47 +47,47 @@ namespace Housing.Services
                         string[] lines = File.ReadAllLines(path);
                         foreach (var line in lines)
                         {
-                            var transparentLine = line.Trim();
-                            if (transparentLine.StartsWith(";") || transparentLine.StartsWith("#"))
+                            var trimmedLine = line.Trim();
+                            if (trimmedLine.StartsWith(";") || trimmedLine.StartsWith("#"))
                             {
                                 continue;
                             }
 
-                            if (transparentLine.StartsWith("ConnectionString", StringComparison.OrdinalIgnoreCase))
+                            if (trimmedLine.StartsWith("ConnectionString", StringComparison.OrdinalIgnoreCase))
                             {
-                                var parts = transparentLine.Split(new[] { '=' }, 2);
+                                var parts = trimmedLine.Split(new[] { '=' }, 2);
                                 if (parts.Length == 2)
                                 {
                                     settings.ConnectionString = parts[1].Trim();
                                 }
                             }
-                            else if (transparentLine.StartsWith("Db_Server", StringComparison.OrdinalIgnoreCase))
+                            else if (trimmedLine.StartsWith("Db_Server", StringComparison.OrdinalIgnoreCase))
                             {
-                                var parts = transparentLine.Split(new[] { '=' }, 2);
+                                var parts = trimmedLine.Split(new[] { '=' }, 2);
                                 if (parts.Length == 2)
                                 {
                                     settings.Db_Server = parts[1].Trim();
                                 }
                             }
-                            else if (transparentLine.StartsWith("Db_Name", StringComparison.OrdinalIgnoreCase))
+                            else if (trimmedLine.StartsWith("Db_Name", StringComparison.OrdinalIgnoreCase))
                             {
-                                var parts = transparentLine.Split(new[] { '=' }, 2);
+                                var parts = trimmedLine.Split(new[] { '=' }, 2);
                                 if (parts.Length == 2)
                                 {
                                     settings.Db_Name = parts[1].Trim();
                                 }
                             }
-                            else if (transparentLine.StartsWith("Db_User", StringComparison.OrdinalIgnoreCase))
+                            else if (trimmedLine.StartsWith("Db_User", StringComparison.OrdinalIgnoreCase))
                             {
-                                var parts = transparentLine.Split(new[] { '=' }, 2);
+                                var parts = trimmedLine.Split(new[] { '=' }, 2);
                                 if (parts.Length == 2)
                                 {
                                     settings.Db_User = parts[1].Trim();
                                 }
                             }
-                            else if (transparentLine.StartsWith("Db_Password", StringComparison.OrdinalIgnoreCase))
+                            else if (trimmedLine.StartsWith("Db_Password", StringComparison.OrdinalIgnoreCase))
                             {
-                                var parts = transparentLine.Split(new[] { '=' }, 2);
+                                var parts = trimmedLine.Split(new[] { '=' }, 2);
                                 if (parts.Length == 2)
                                 {
                                     settings.Db_Password = parts[1].Trim();

@@ -28,10 +28,10 @@ namespace Housing.Services
                         string[] lines = File.ReadAllLines(path);
                         foreach (var line in lines)
                         {
-                            var transparentLine = line.Trim();
-                            if (transparentLine.StartsWith("OfflinePreview", StringComparison.OrdinalIgnoreCase))
+                            var trimmedLine = line.Trim();
+                            if (trimmedLine.StartsWith("OfflinePreview", StringComparison.OrdinalIgnoreCase))
                             {
-                                var parts = transparentLine.Split(new[] { '=' }, 2);
+                                var parts = trimmedLine.Split(new[] { '=' }, 2);
                                 if (parts.Length == 2)
                                 {
                                     if (bool.TryParse(parts[1].Trim(), out bool val))
@@ -44,33 +44,33 @@ namespace Housing.Services
                                     }
                                 }
                             }
-                            else if (transparentLine.StartsWith("Procedure", StringComparison.OrdinalIgnoreCase))
+                            else if (trimmedLine.StartsWith("Procedure", StringComparison.OrdinalIgnoreCase))
                             {
-                                var parts = transparentLine.Split(new[] { '=' }, 2);
+                                var parts = trimmedLine.Split(new[] { '=' }, 2);
                                 if (parts.Length == 2)
                                 {
                                     settings.Procedure = parts[1].Trim();
                                 }
                             }
-                            else if (transparentLine.StartsWith("ProcessName", StringComparison.OrdinalIgnoreCase))
+                            else if (trimmedLine.StartsWith("ProcessName", StringComparison.OrdinalIgnoreCase))
                             {
-                                var parts = transparentLine.Split(new[] { '=' }, 2);
+                                var parts = trimmedLine.Split(new[] { '=' }, 2);
                                 if (parts.Length == 2)
                                 {
                                     settings.ProcessName = parts[1].Trim();
                                 }
                             }
-                            else if (transparentLine.StartsWith("DefaultOperatorId", StringComparison.OrdinalIgnoreCase))
+                            else if (trimmedLine.StartsWith("DefaultOperatorId", StringComparison.OrdinalIgnoreCase))
                             {
-                                var parts = transparentLine.Split(new[] { '=' }, 2);
+                                var parts = trimmedLine.Split(new[] { '=' }, 2);
                                 if (parts.Length == 2)
                                 {
                                     settings.DefaultOperatorId = parts[1].Trim();
                                 }
                             }
-                            else if (transparentLine.StartsWith("DefaultPassword", StringComparison.OrdinalIgnoreCase))
+                            else if (trimmedLine.StartsWith("DefaultPassword", StringComparison.OrdinalIgnoreCase))
                             {
-                                var parts = transparentLine.Split(new[] { '=' }, 2);
+                                var parts = trimmedLine.Split(new[] { '=' }, 2);
                                 if (parts.Length == 2)
                                 {
                                     settings.DefaultPassword = parts[1].Trim();
