@@ -131,13 +131,13 @@ namespace leak_test_project.Services
                 // Sentinel C28 프로토콜은 각 메시지가 CR/LF(\r, \n)로 종료됨
                 while (_receiveBuffer.Contains("\n") || _receiveBuffer.Contains("\r"))
                 {
-                    int crlfIdx = _receiveBuffer.IndexOf('\n');
-                    int lfIdx = _receiveBuffer.IndexOf('\r');
+                    int lfIdx = _receiveBuffer.IndexOf('\n');
+                    int crIdx = _receiveBuffer.IndexOf('\r');
                     
                     int endIdx = -1;
-                    if (crlfIdx >= 0 && lfIdx >= 0) endIdx = Math.Min(crlfIdx, lfIdx);
-                    else if (crlfIdx >= 0) endIdx = crlfIdx;
-                    else endIdx = lfIdx;
+                    if (lfIdx >= 0 && crIdx >= 0) endIdx = Math.Min(lfIdx, crIdx);
+                    else if (lfIdx >= 0) endIdx = lfIdx;
+                    else endIdx = crIdx;
 
                     string message = _receiveBuffer.Substring(0, endIdx);
                     _receiveBuffer = _receiveBuffer.Substring(endIdx + 1);
