@@ -118,8 +118,7 @@ namespace leak_test_project.Infrastructure
                 {
                     // The cached Value is left to the polling loop, which raises InputChanged on
                     // its rising edge.
-                    bool bit = ((val >> p.BitIndex) & 1) != 0;
-                    return bit;
+                    return ((val >> p.BitIndex) & 1) != 0;
                 }
             }
             return false;
@@ -169,17 +168,17 @@ namespace leak_test_project.Infrastructure
                             
                             if (ret >= 0)
                             {
-                                foreach (var kvp in _inputs.Values)
+                                foreach (var point in _inputs.Values)
                                 {
-                                    bool bit = ((val >> kvp.BitIndex) & 1) != 0;
-                                    if (bit && !kvp.Value) 
+                                    bool bit = ((val >> point.BitIndex) & 1) != 0;
+                                    if (bit && !point.Value) 
                                     {
-                                        kvp.Value = true;
-                                        InputChanged?.Invoke(this, new DioEventArgs(kvp.Name, true));
+                                        point.Value = true;
+                                        InputChanged?.Invoke(this, new DioEventArgs(point.Name, true));
                                     }
-                                    else if (!bit && kvp.Value)
+                                    else if (!bit && point.Value)
                                     {
-                                        kvp.Value = false;
+                                        point.Value = false;
                                     }
                                 }
                             }
