@@ -228,12 +228,12 @@ namespace leak_test_project.Services
                         
                         ResultClearRequested?.Invoke(this, testIndex);
 
-                        // Prepare event
-                        var eventObj = isLeft ? _leftResultReady : _rightResultReady;
+                        // Prepare the result flag
+                        var resultReady = isLeft ? _leftResultReady : _rightResultReady;
                         // Reset and cleared before the ID read, so a result left from an earlier
                         // cycle cannot satisfy the wait below. A result that arrives while the ID
                         // is being read is kept.
-                        eventObj.Reset();
+                        resultReady.Reset();
 
                         if (isLeft) _leftResult = null;
                         else _rightResult = null;
@@ -320,7 +320,7 @@ namespace leak_test_project.Services
                         // Returns false after 30 seconds if OnSentinelFinalResult has not set this
                         // side's flag. This happens, for example, when the tester reports a
                         // channel other than C01, 1, C02 or 2.
-                        bool success = eventObj.Wait(TimeSpan.FromSeconds(30));
+                        bool success = resultReady.Wait(TimeSpan.FromSeconds(30));
 
                         if (!success)
                         {
