@@ -216,8 +216,8 @@ namespace leak_test_project.ViewModels
             });
             _testProcess.SensorReadComplete += (s, args) => _dispatcher.Invoke(() =>
             {
-                var data = args.Item2;
-                if (args.Item1 == 0) LeftId = data.ID;
+                var data = args.Data;
+                if (args.TestIndex == 0) LeftId = data.ID;
                 else RightId = data.ID;
             });
             _testProcess.TestCompleted += (s, e) => _dispatcher.Invoke(() =>
