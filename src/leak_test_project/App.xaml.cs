@@ -21,7 +21,7 @@ namespace leak_test_project
 
             try
             {
-                // [P2 요청사항 2 반영] 프로그램 실행 권한 상주 위치에 Database.ini 생성 보장
+                // 프로그램 실행 권한 상주 위치에 Database.ini 생성 보장
                 string iniPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Database.ini");
                 // An existing file is never overwritten, so edited settings survive restarts.
                 if (!File.Exists(iniPath))

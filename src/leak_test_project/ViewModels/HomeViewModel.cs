@@ -195,7 +195,7 @@ namespace leak_test_project.ViewModels
             _rightSensor.ProgressMessage += (s, msg) => _dispatcher.Invoke(() => RightStatus = msg);
             _rightSensor.ErrorMessage += (s, msg) => _dispatcher.Invoke(() => { RightError = msg; AppendLog(false, $"[4251 Error] {msg}"); });
 
-            // 4. 지그 시험 엔진 조립 및 이벤트 리스닝
+            // 3. 지그 시험 엔진 조립 및 이벤트 리스닝
             _testProcess = new TestProcessService(_dioBoard, _leftSensor, _rightSensor, _sentinelService, App.LoginResult);
             _testProcess.ProgressChanged += (s, e) => _dispatcher.Invoke(() => 
             {
