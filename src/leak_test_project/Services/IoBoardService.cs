@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using leak_test_project.Infrastructure;
 using leak_test_project.Models;
 
@@ -74,7 +75,7 @@ namespace leak_test_project.Services
         {
             _dioBoard.WriteOutput(pointName, value);
             // Update UI item locally (assuming we have no event listener on DioBoard for this legacy shim)
-            var item = System.Linq.Enumerable.FirstOrDefault(Outputs, o => o.Name == pointName);
+            var item = Outputs.FirstOrDefault(o => o.Name == pointName);
             if (item != null)
             {
                 item.Value = value;
