@@ -57,10 +57,10 @@ namespace leak_test_project.Services
                     var delayTask = Task.Delay(extendedTimeout, cts.Token);
                     if (await Task.WhenAny(statusTask, delayTask) == delayTask)
                     {
-                        var buffer0 = _service.GetLastBuffer();
-                        string rx0 = string.IsNullOrEmpty(buffer0) ? "수신된 데이터 없음" : buffer0;
+                        var lastBuffer = _service.GetLastBuffer();
+                        string lastBufferStr = string.IsNullOrEmpty(lastBuffer) ? "수신된 데이터 없음" : lastBuffer;
                         
-                        ErrorMessage?.Invoke(this, $"통신 실패 (4251 보드 CH{channel} 상태 타임아웃)\r\n[송신값]: {statusCmd}\r\n[수신값]: {rx0}");
+                        ErrorMessage?.Invoke(this, $"통신 실패 (4251 보드 CH{channel} 상태 타임아웃)\r\n[송신값]: {statusCmd}\r\n[수신값]: {lastBufferStr}");
                         return null;
                     }
                     cts.Cancel();
@@ -91,10 +91,10 @@ namespace leak_test_project.Services
                         {
                             if (attempt == maxAttempts)
                             {
-                                var buffer0 = _service.GetLastBuffer();
-                                string rx0 = string.IsNullOrEmpty(buffer0) ? "수신된 데이터 없음" : buffer0;
+                                var lastBuffer = _service.GetLastBuffer();
+                                string lastBufferStr = string.IsNullOrEmpty(lastBuffer) ? "수신된 데이터 없음" : lastBuffer;
                                 
-                                ErrorMessage?.Invoke(this, $"통신 실패 (4251 보드 CH{channel} ID 대기 타임아웃)\r\n[송신값]: {idCmd}\r\n[수신값]: {rx0}");
+                                ErrorMessage?.Invoke(this, $"통신 실패 (4251 보드 CH{channel} ID 대기 타임아웃)\r\n[송신값]: {idCmd}\r\n[수신값]: {lastBufferStr}");
                                 return null;
                             }
                             continue;
@@ -107,10 +107,10 @@ namespace leak_test_project.Services
                     {
                         if (attempt == maxAttempts)
                         {
-                            var buffer0 = _service.GetLastBuffer();
-                            string rx0 = string.IsNullOrEmpty(buffer0) ? "수신된 데이터 없음" : buffer0;
+                            var lastBuffer = _service.GetLastBuffer();
+                            string lastBufferStr = string.IsNullOrEmpty(lastBuffer) ? "수신된 데이터 없음" : lastBuffer;
                             
-                            ErrorMessage?.Invoke(this, $"통신 실패 (4251 보드 CH{channel} ID 응답 없거나 파싱 오류)\r\n[송신값]: {idCmd}\r\n[수신값]: {rx0}");
+                            ErrorMessage?.Invoke(this, $"통신 실패 (4251 보드 CH{channel} ID 응답 없거나 파싱 오류)\r\n[송신값]: {idCmd}\r\n[수신값]: {lastBufferStr}");
                             return null;
                         }
                     }
