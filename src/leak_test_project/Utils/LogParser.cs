@@ -100,7 +100,7 @@ namespace leak_test_project.Utils
                                 decimal leak = reader.IsDBNull(14) ? 0 : reader.GetDecimal(14);
                                 string result = reader.IsDBNull(15) ? "NG" : reader.GetString(15);
 
-                                var db = new InspectData
+                                var record = new InspectData
                                 {
                                     IcSn = sn,
                                     PcbBarcode = pcb,
@@ -121,10 +121,10 @@ namespace leak_test_project.Utils
                                     Retest = "N",
                                     ProductId = sn
                                 };
-                                db.InspectDate = prodDate?.ToString("yyyy-MM-dd") ?? "";
-                                db.InspectTime = prodDate?.ToString("HH:mm:ss") ?? "";
+                                record.InspectDate = prodDate?.ToString("yyyy-MM-dd") ?? "";
+                                record.InspectTime = prodDate?.ToString("HH:mm:ss") ?? "";
 
-                                results.Add(db);
+                                results.Add(record);
                             }
                         }
                     }
