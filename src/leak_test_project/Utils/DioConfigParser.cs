@@ -112,7 +112,7 @@ namespace leak_test_project.Utils
                 writer.WriteLine("; [핀 번호]=[기능 이름],[신호 레벨],[설명]");
                 for (int i = 0; i < InputPoints.Count; i++)
                 {
-                    writer.WriteLine($"{(InputPoints[i].BitIndex < 0 ? i : InputPoints[i].BitIndex)}={InputPoints[i].Name},1,{(string.IsNullOrEmpty(InputPoints[i].Description) ? "" : InputPoints[i].Description)}");
+                    writer.WriteLine($"{(InputPoints[i].BitIndex < 0 ? i : InputPoints[i].BitIndex)}={InputPoints[i].Name},1,{InputPoints[i].Description}");
                 }
                 writer.WriteLine();
                 
@@ -120,7 +120,7 @@ namespace leak_test_project.Utils
                 writer.WriteLine("; [핀 번호]=[기능 이름],[신호 레벨],[설명]");
                 for (int i = 0; i < OutputPoints.Count; i++)
                 {
-                    writer.WriteLine($"{(OutputPoints[i].BitIndex < 0 ? i : OutputPoints[i].BitIndex)}={OutputPoints[i].Name},1,{(string.IsNullOrEmpty(OutputPoints[i].Description) ? "" : OutputPoints[i].Description)}");
+                    writer.WriteLine($"{(OutputPoints[i].BitIndex < 0 ? i : OutputPoints[i].BitIndex)}={OutputPoints[i].Name},1,{OutputPoints[i].Description}");
                 }
             }
         }
