@@ -317,12 +317,12 @@ namespace Housing.Login
 
         private static string GetDatabaseIniPath()
         {
-            return System.IO.Path.Combine(AppContext.BaseDirectory, "Database.ini");
+            return Path.Combine(AppContext.BaseDirectory, "Database.ini");
         }
 
         private static string GetLoginHistoryPath()
         {
-            return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Housing", "LoginHistory.xml");
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Housing", "LoginHistory.xml");
         }
     }
 }

@@ -18,7 +18,7 @@ namespace leak_test_project.Services
         private readonly ICommunication _communication;
         private readonly StringBuilder _receiveBuffer = new StringBuilder();
         private readonly System.Threading.SemaphoreSlim _lock = new System.Threading.SemaphoreSlim(1, 1);
-        private System.Threading.Tasks.TaskCompletionSource<string> _responseTcs;
+        private TaskCompletionSource<string> _responseTcs;
         private bool _shouldBeConnected;
         private System.Timers.Timer _reconnectTimer;
         

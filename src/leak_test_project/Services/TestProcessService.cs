@@ -287,7 +287,7 @@ namespace leak_test_project.Services
                                 Line = _loginInfo?.LineNo ?? string.Empty,
                                 LotNo = _loginInfo?.LotNo ?? string.Empty,
                                 JigNo = _loginInfo?.JigNo ?? string.Empty,
-                                ProductionDate = System.DateTime.Now
+                                ProductionDate = DateTime.Now
                             };
 
                             FileLogger.LogInspectData(failData);
@@ -297,7 +297,7 @@ namespace leak_test_project.Services
                                 // Database.ini next to the executable is read on every save.
                                 // Errors in loading it or creating the service, and a save that
                                 // returns false inside the background task, raise ErrorOccurred.
-                                var dbSettings = Housing.Services.DatabaseSettings.Load(System.IO.Path.Combine(System.AppContext.BaseDirectory, "Database.ini"));
+                                var dbSettings = Housing.Services.DatabaseSettings.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "Database.ini"));
                                 var dbService = new EolDatabaseService(dbSettings.ConnectionString);
                                 // Fire-and-forget, so the database write does not hold the lock or
                                 // delay the next test.
@@ -358,14 +358,14 @@ namespace leak_test_project.Services
                                 Line = _loginInfo?.LineNo ?? string.Empty,
                                 LotNo = _loginInfo?.LotNo ?? string.Empty,
                                 JigNo = _loginInfo?.JigNo ?? string.Empty,
-                                ProductionDate = System.DateTime.Now
+                                ProductionDate = DateTime.Now
                             };
 
                             FileLogger.LogInspectData(timeoutData);
 
                             try
                             {
-                                var dbSettings = Housing.Services.DatabaseSettings.Load(System.IO.Path.Combine(System.AppContext.BaseDirectory, "Database.ini"));
+                                var dbSettings = Housing.Services.DatabaseSettings.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "Database.ini"));
                                 var dbService = new EolDatabaseService(dbSettings.ConnectionString);
                                 _ = Task.Run(async () => {
                                     if (!await dbService.SaveEolDataAsync(timeoutData, _loginInfo))
@@ -435,14 +435,14 @@ namespace leak_test_project.Services
                             Line = _loginInfo?.LineNo ?? string.Empty,
                             LotNo = _loginInfo?.LotNo ?? string.Empty,
                             JigNo = _loginInfo?.JigNo ?? string.Empty,
-                            ProductionDate = System.DateTime.Now
+                            ProductionDate = DateTime.Now
                         };
 
                         FileLogger.LogInspectData(inspectData);
 
                         try
                         {
-                            var dbSettings = Housing.Services.DatabaseSettings.Load(System.IO.Path.Combine(System.AppContext.BaseDirectory, "Database.ini"));
+                            var dbSettings = Housing.Services.DatabaseSettings.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "Database.ini"));
                             var dbService = new EolDatabaseService(dbSettings.ConnectionString);
                             _ = Task.Run(async () => {
                                 if (!await dbService.SaveEolDataAsync(inspectData, _loginInfo))

@@ -128,14 +128,14 @@ namespace leak_test_project.Utils
         public static DioConfigParser LoadDefault()
         {
             var parser = new DioConfigParser();
-            var activeIni = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Settings", "DioConfig.ini");
+            var activeIni = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings", "DioConfig.ini");
             var fallbackIni = @"C:\Users\Operator\Desktop\LeakTester\Settings\DioConfig.ini";
 
-            if (System.IO.File.Exists(activeIni))
+            if (File.Exists(activeIni))
             {
                 parser.Load(activeIni);
             }
-            else if (System.IO.File.Exists(fallbackIni))
+            else if (File.Exists(fallbackIni))
             {
                 parser.Load(fallbackIni);
             }

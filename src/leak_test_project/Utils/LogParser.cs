@@ -160,8 +160,8 @@ namespace leak_test_project.Utils
             {
                 try
                 {
-                    var allLines = new System.Collections.Generic.List<string>();
-                    using (var fs = new System.IO.FileStream(file, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
+                    var allLines = new List<string>();
+                    using (var fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     using (var sr = new StreamReader(fs, Encoding.UTF8))
                     {
                         string line;

@@ -62,14 +62,14 @@ namespace leak_test_project.ViewModels
             NavigateParametersCommand = new RelayCommand(o =>
             {
                 var pw = new ParametersWindow();
-                pw.Owner = System.Windows.Application.Current.MainWindow;
+                pw.Owner = Application.Current.MainWindow;
                 pw.ShowDialog();
             });
 
             NavigateCommunicationCommand = new RelayCommand(o =>
             {
                 var cw = new CommunicationWindow();
-                cw.Owner = System.Windows.Application.Current.MainWindow;
+                cw.Owner = Application.Current.MainWindow;
                 cw.ShowDialog();
             });
 
