@@ -239,10 +239,10 @@ namespace leak_test_project.ViewModels
 
                 if (e.SpecMismatch)
                 {
-                    string hostMsg   = $"SPEC 불일치 - 프로그램: {e.Judgment}, 센서: {e.SensorJudgment}";
+                    string mismatchMsg = $"SPEC 불일치 - 프로그램: {e.Judgment}, 센서: {e.SensorJudgment}";
 
-                    if (e.TestIndex == 0) LeftError  = hostMsg;
-                    else                  RightError = hostMsg;
+                    if (e.TestIndex == 0) LeftError  = mismatchMsg;
+                    else                  RightError = mismatchMsg;
 
                     _dialogService.ShowWarning("프로그램 스팩과 센서의 스팩이 서로 맞지 않습니다.", "SPEC 교차 검증 경고");
                 }
